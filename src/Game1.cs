@@ -231,18 +231,18 @@ namespace WindowsGame1
                             {
                                 s-=1;
                             } 
-                            // Shares Offset_X with the first obstacle and is shifted 12*8 = 96 px
-                            // ahead, so this row runs 96..600.
-                            location9 = new Vector2((Offset_X % 64 + 12) * 8, 320);
+                            // Driven by its own Offset_X3, which rises by 2, and shifted 12*8 = 96 px
+                            // ahead: this row runs 96..592, 16 px per frame to the right.
+                            location9 = new Vector2((Offset_X3 % 64 + 12) * 8, 320);
                             spriteBatch.Draw(b3, location9, Color.White);
                                             if ((location9.X == location5.X) && (location9.Y == location5.Y))
             
                             {
                                 s-=1;
                             }
-                            // Also driven by Offset_X2, at half the scale of the second obstacle:
-                            // 576 down to 80, 16 px per frame.
-                            location10 = new Vector2((Offset_X2 % 64) * 8 +512+64, 512-64);
+                            // Driven by its own Offset_X4, which drops by 1: 576 down to 72, 8 px
+                            // per frame to the left.
+                            location10 = new Vector2((Offset_X4 % 64) * 8 +512+64, 512-64);
                             spriteBatch.Draw(pig, location10, Color.White);
                             if ((location10.X == location5.X) && (location10.Y == location5.Y))
             
@@ -296,15 +296,15 @@ namespace WindowsGame1
                                 spriteBatch.Draw(block, textlocation, Color.White);
                                 spriteBatch.Draw(over, location, Color.White);
                             }
-                            // Restores the start screen and the counters. X resets to 0 rather
-                            // than the constructor's 256. The obstacle offsets keep running.
+                            // Restores the start screen, the counters and the constructor's start
+                            // cell. The obstacle offsets keep running.
                             if (end == 1)
                             {
                                 enter = 0;
                                 end = 0;
                                 con = 0;
                                 s = 0;
-                                X = 0;
+                                X = 256;
                                 Y = 768;
                             }
                             // Drawn after the game-over check, so the win image sits on top of it
