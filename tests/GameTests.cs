@@ -89,7 +89,7 @@ namespace WindowsGame1.Tests
             Assert.Equal(-hits, game.Field("s"));
         }
 
-        Color[] Hearts(Driven game) => new[] { game.Cell(0, 0), game.Cell(64, 0), game.Cell(128, 0) };
+        static Color[] Hearts(Driven game) => new[] { game.Cell(0, 0), game.Cell(64, 0), game.Cell(128, 0) };
 
         [Fact]
         public void StartOpensTheWindowPlaysTheMusicAndShowsTheStartPicture()
