@@ -20,12 +20,15 @@ namespace WindowsGame1.Tests
     class Driven : Game1
     {
         readonly IEnumerator<Keys> frames;
+        readonly List<Keys> keys;
         readonly Color[] screen = new Color[576 * 832];
         bool drawn, scriptEnded;
 
         Driven(Func<Driven, IEnumerable<IEnumerable<Keys>>> script)
         {
             frames = script(this).SelectMany(run => run).GetEnumerator();
+            // The keys that MonoGame's SDL platform, made by the Game constructor, reports as held.
+            keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             IsFixedTimeStep = false;
         }
 
@@ -41,7 +44,6 @@ namespace WindowsGame1.Tests
 
         protected override void Update(GameTime gameTime)
         {
-            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             keys.Clear();
             if (drawn && (scriptEnded = !frames.MoveNext()))
                 Exit();
