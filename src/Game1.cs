@@ -47,7 +47,7 @@ namespace WindowsGame1
         /// </summary>
         int enter;//循环
         /// <summary>
-        /// Set to 1 by Backspace. The reset it triggers runs in Draw and only while enter is 2.
+        /// Set to 1 by Backspace in play. The reset it triggers runs in Draw, also only while enter is 2.
         /// </summary>
         int end;//游戏结束
         /// <summary>
@@ -130,14 +130,15 @@ namespace WindowsGame1
             newState = Keyboard.GetState();
             // Comparing with the previous state moves one cell per key press, not one per frame
             // while held. The bounds keep X in 0..512 and Y in 64..768, so the top row is never
-            // entered.
-            if (oldState.IsKeyUp(Keys.Right) && newState.IsKeyDown(Keys.Right) && X < 512)
+            // entered. She moves only in play, and not once the third hit has ended the game.
+            bool playing = enter == 2 && s > -3;
+            if (playing && oldState.IsKeyUp(Keys.Right) && newState.IsKeyDown(Keys.Right) && X < 512)
                 X += 64;
-            if (oldState.IsKeyUp(Keys.Left) && newState.IsKeyDown(Keys.Left) && X > 0)
+            if (playing && oldState.IsKeyUp(Keys.Left) && newState.IsKeyDown(Keys.Left) && X > 0)
                 X -= 64;
-            if (oldState.IsKeyUp(Keys.Up) && newState.IsKeyDown(Keys.Up) && Y > 64)
+            if (playing && oldState.IsKeyUp(Keys.Up) && newState.IsKeyDown(Keys.Up) && Y > 64)
                 Y -= 64;
-            if (oldState.IsKeyUp(Keys.Down) && newState.IsKeyDown(Keys.Down) && Y < 768)
+            if (playing && oldState.IsKeyUp(Keys.Down) && newState.IsKeyDown(Keys.Down) && Y < 768)
                 Y += 64;
             if (newState.IsKeyDown(Keys.Enter) && oldState.IsKeyUp(Keys.Enter))
             {
@@ -148,7 +149,7 @@ namespace WindowsGame1
             }
      
             //测试用
-            if (newState.IsKeyDown(Keys.Back) && oldState.IsKeyUp(Keys.Back))
+            if (enter == 2 && newState.IsKeyDown(Keys.Back) && oldState.IsKeyUp(Keys.Back))
             {
                 end = 1;
             }

@@ -163,7 +163,7 @@ namespace WindowsGame1.Tests
         }
 
         [Fact]
-        public void EachHitCoversAHeartFromTheRightAndTheThirdShowsGameOverUnderTheWin()
+        public void EachHitCoversAHeartFromTheRightAndTheThirdEndsTheGame()
         {
             Driven.Play(Script);
             IEnumerable<IEnumerable<Keys>> Script(Driven game)
@@ -177,14 +177,16 @@ namespace WindowsGame1.Tests
                 yield return UntilHit(game, 3);
                 Assert.Equal(Over, game.Cell(0, 0));
                 Assert.Equal(Over, game.At(300, 400));
+                // The arrows no longer move her, so she cannot walk on to the prince.
                 yield return Press(Keys.Left, 3);
                 yield return Press(Keys.Up, 2);
-                Assert.Equal(Save, game.At(300, 400));
+                Assert.Equal((256, 192), (game.Field("X"), game.Field("Y")));
+                Assert.Equal(Over, game.At(300, 400));
             }
         }
 
         [Fact]
-        public void ReachingThePrinceShowsTheWinPicture()
+        public void ReachingThePrinceShowsTheWinPictureAlsoOverALaterGameOver()
         {
             Driven.Play(Script);
             IEnumerable<IEnumerable<Keys>> Script(Driven game)
@@ -194,6 +196,10 @@ namespace WindowsGame1.Tests
                 yield return Press(Keys.Up, 10);
                 Assert.NotEqual(Save, game.At(300, 400));
                 yield return Press(Keys.Up);
+                Assert.Equal(Save, game.At(300, 400));
+                yield return Press(Keys.Down);
+                for (int hits = 1; hits <= 3; hits++)
+                    yield return UntilHit(game, hits);
                 Assert.Equal(Save, game.At(300, 400));
             }
         }
@@ -207,8 +213,9 @@ namespace WindowsGame1.Tests
                 yield return Press(Keys.Enter, 2);
                 yield return Press(Keys.Up, 9);
                 yield return UntilHit(game, 1);
+                yield return Press(Keys.Up);
                 yield return Press(Keys.Left, 3);
-                yield return Press(Keys.Up, 2);
+                yield return Press(Keys.Up);
                 Assert.Equal(Save, game.At(300, 400));
                 yield return Press(Keys.Back);
                 Assert.Equal(Home, game.At(300, 400));
