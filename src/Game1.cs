@@ -17,7 +17,7 @@ namespace WindowsGame1
         SpriteBatch spriteBatch;
         Texture2D mySpriteTexture;
         Texture2D mySpriteTextureBG;//设置背景图片
-        Texture2D myb, b, pig, b3;//设置障碍图片
+        Texture2D b2, b, pig, b3;//设置障碍图片
         Texture2D start;
         Texture2D point;
         Texture2D heart;
@@ -29,7 +29,7 @@ namespace WindowsGame1
         /// Counts down from 0 by one per hit: -1, -2 and -3 cover one, two and three hearts, and -3
         /// or lower shows the game-over image.
         /// </summary>
-        int s = 0;//设置死亡次数
+        int health = 0;//设置死亡次数
         /// <summary>
         /// Pixel position on a 64-pixel grid. The 576x832 window is 9 columns by 13 rows.
         /// </summary>
@@ -54,7 +54,7 @@ namespace WindowsGame1
         /// Set to 1 when the princess reaches the prince's cell. It stays set until the Backspace
         /// reset.
         /// </summary>
-        int con;//赢得提示
+        int won;//赢得提示
         Song song;
         KeyboardState oldState;
         KeyboardState newState;
@@ -95,7 +95,7 @@ namespace WindowsGame1
             //加载图片
             mySpriteTexture = Content.Load<Texture2D>("princess2_new");//加载角色图片
             mySpriteTextureBG = Content.Load<Texture2D>("back");//加载背景图片
-            myb = Content.Load<Texture2D>("b2_new");//加载水平移动型障碍
+            b2 = Content.Load<Texture2D>("b2_new");//加载水平移动型障碍
             b = Content.Load<Texture2D>("b");//加载左右移动型障碍
             b3 = Content.Load<Texture2D>("b3new");//加载水平移动型障碍
             pig = Content.Load<Texture2D>("pignew");//加载左右移动型障碍
@@ -131,7 +131,7 @@ namespace WindowsGame1
             // Comparing with the previous state moves one cell per key press, not one per frame
             // while held. The bounds keep X in 0..512 and Y in 64..768, so the top row is never
             // entered. She moves only in play, and not once the third hit has ended the game.
-            bool playing = enter == 2 && s > -3;
+            bool playing = enter == 2 && health > -3;
             if (playing && oldState.IsKeyUp(Keys.Right) && newState.IsKeyDown(Keys.Right) && X < 512)
                 X += 64;
             if (playing && oldState.IsKeyUp(Keys.Left) && newState.IsKeyDown(Keys.Left) && X > 0)
@@ -213,14 +213,14 @@ namespace WindowsGame1
                             // 0. It can only match the princess on frames where Offset_X%64 is a
                             // multiple of 8.
                             location6 = new Vector2((Offset_X % 64) * 8, 128);
-                            spriteBatch.Draw(myb, location6, Color.White);
+                            spriteBatch.Draw(b2, location6, Color.White);
                             // Hits use exact equality of the top-left corners. A hit counts only
                             // on the one frame when an obstacle lands exactly on her cell, not
                             // while they overlap.
                             if ((location6.X == location5.X) && (location6.Y == location5.Y))
             
                             {
-                                s-=1;
+                                health-=1;
                            } 
                             // C# % keeps the sign, so Offset_X2%64 runs 0..-62. The X position is
                             // then 576 down to -416, moving left 32 px per frame and spending part
@@ -230,7 +230,7 @@ namespace WindowsGame1
                             if ((location8.X == location5.X) && (location8.Y == location5.Y))
                 
                             {
-                                s-=1;
+                                health-=1;
                             } 
                             // Driven by its own Offset_X3, which rises by 2, and shifted 12*8 = 96 px
                             // ahead: this row runs 96..592, 16 px per frame to the right.
@@ -239,7 +239,7 @@ namespace WindowsGame1
                                             if ((location9.X == location5.X) && (location9.Y == location5.Y))
             
                             {
-                                s-=1;
+                                health-=1;
                             }
                             // Driven by its own Offset_X4, which drops by 1: 576 down to 72, 8 px
                             // per frame to the left.
@@ -248,15 +248,15 @@ namespace WindowsGame1
                             if ((location10.X == location5.X) && (location10.Y == location5.Y))
             
                             {
-                                s-=1;
+                                health-=1;
                             }
                             // % 32 gives a shorter sweep, 0..248, so this obstacle covers only the
                             // left part of its row.
                             location6 = new Vector2((Offset_X5 % 32) * 8, 576);
-                            spriteBatch.Draw(myb, location6, Color.White);
+                            spriteBatch.Draw(b2, location6, Color.White);
                             if ((location6.X == location5.X) && (location6.Y == location5.Y))
                                                         {
-                                s-=1;
+                                health-=1;
                            } 
                             // Offset_X6 drops by 1, so this moves 16 px per frame from 576 down to
                             // -432.
@@ -265,29 +265,29 @@ namespace WindowsGame1
                             if ((location8.X == location5.X) && (location8.Y == location5.Y))
                 
                             {
-                                s-=1;
+                                health-=1;
                             } 
                             // The prince is drawn at (64,64). That is the top reachable row, since
                             // Up stops at Y 64.
                             if ((location7.X == location5.X) && (location7.Y == location5.Y))
                 
                             {
-                                con = 1;
+                                won = 1;
                             }
                             // Blocks cover hearts from the right: 128, then 64, then 0.
-                            if (s == -1)
+                            if (health == -1)
                             {
                                     textlocation = new Vector2(128, 0);
                                     spriteBatch.Draw(block, textlocation, Color.White);
                                 }
-                            if (s == -2)
+                            if (health == -2)
                             {
                                 textlocation = new Vector2(128, 0);
                                 spriteBatch.Draw(block, textlocation, Color.White);
                                 textlocation = new Vector2(64, 0);
                                 spriteBatch.Draw(block, textlocation, Color.White);
                             }
-                            if (s <= -3)
+                            if (health <= -3)
                             {
                                 textlocation = new Vector2(128, 0);
                                 spriteBatch.Draw(block, textlocation, Color.White);
@@ -303,14 +303,14 @@ namespace WindowsGame1
                             {
                                 enter = 0;
                                 end = 0;
-                                con = 0;
-                                s = 0;
+                                won = 0;
+                                health = 0;
                                 X = 256;
                                 Y = 768;
                             }
                             // Drawn after the game-over check, so the win image sits on top of it
                             // if both apply.
-                            if (con == 1)
+                            if (won == 1)
                             {
                                 spriteBatch.Draw(save, location, Color.White);
                             }

@@ -85,10 +85,10 @@ namespace WindowsGame1.Tests
         /// <summary>Waits in place until the next hit, which must come within 200 frames.</summary>
         static IEnumerable<Keys> UntilHit(Driven game, int hits)
         {
-            Assert.Equal(1 - hits, game.Field("s"));
-            for (int i = 0; i < 200 && game.Field("s") > -hits; i++)
+            Assert.Equal(1 - hits, game.Field("health"));
+            for (int i = 0; i < 200 && game.Field("health") > -hits; i++)
                 yield return Keys.None;
-            Assert.Equal(-hits, game.Field("s"));
+            Assert.Equal(-hits, game.Field("health"));
         }
 
         static Color[] Hearts(Driven game) => new[] { game.Cell(0, 0), game.Cell(64, 0), game.Cell(128, 0) };
