@@ -191,33 +191,33 @@ namespace WindowsGame1
             spriteBatch.Begin();
             spriteBatch.Draw(mySpriteTextureBG, new Vector2(0, 0), Color.White);//绘制背景
             Vector2 location = new Vector2(0, 0);
-            Vector2 location2 = new Vector2(0, 0);
-            Vector2 location3 = new Vector2(64, 0);
-            Vector2 location4 = new Vector2(128, 0);
-            Vector2 textlocation;
-            Vector2 location7 = new Vector2(64, 64);
-            spriteBatch.Draw(prince, location7, Color.White);   
-                    Vector2 location5, location6, location8, location9, location10;
+            Vector2 heartLocation1 = new Vector2(0, 0);
+            Vector2 heartLocation2 = new Vector2(64, 0);
+            Vector2 heartLocation3 = new Vector2(128, 0);
+            Vector2 blockLocation;
+            Vector2 princeLocation = new Vector2(64, 64);
+            spriteBatch.Draw(prince, princeLocation, Color.White);   
+                    Vector2 princessLocation, b2Location, bLocation, b3Location, pigLocation;
                         if (enter == 0)
                             spriteBatch.Draw(start, location, Color.White);
                         if (enter == 1)
                             spriteBatch.Draw(point, location, Color.White);
                         if (enter == 2)
                         {
-                            location5 = new Vector2(X, Y);
-                            spriteBatch.Draw(heart, location2, Color.White);
-                            spriteBatch.Draw(heart, location3, Color.White);
-                            spriteBatch.Draw(heart, location4, Color.White);
-                            spriteBatch.Draw(mySpriteTexture, location5, Color.White);
+                            princessLocation = new Vector2(X, Y);
+                            spriteBatch.Draw(heart, heartLocation1, Color.White);
+                            spriteBatch.Draw(heart, heartLocation2, Color.White);
+                            spriteBatch.Draw(heart, heartLocation3, Color.White);
+                            spriteBatch.Draw(mySpriteTexture, princessLocation, Color.White);
                             // Obstacle slides right 8 px per frame through 0..504, then wraps to
                             // 0. It can only match the princess on frames where Offset_X%64 is a
                             // multiple of 8.
-                            location6 = new Vector2((Offset_X % 64) * 8, 128);
-                            spriteBatch.Draw(b2, location6, Color.White);
+                            b2Location = new Vector2((Offset_X % 64) * 8, 128);
+                            spriteBatch.Draw(b2, b2Location, Color.White);
                             // Hits use exact equality of the top-left corners. A hit counts only
                             // on the one frame when an obstacle lands exactly on her cell, not
                             // while they overlap.
-                            if ((location6.X == location5.X) && (location6.Y == location5.Y))
+                            if ((b2Location.X == princessLocation.X) && (b2Location.Y == princessLocation.Y))
             
                             {
                                 health-=1;
@@ -225,51 +225,51 @@ namespace WindowsGame1
                             // C# % keeps the sign, so Offset_X2%64 runs 0..-62. The X position is
                             // then 576 down to -416, moving left 32 px per frame and spending part
                             // of each cycle off-screen.
-                            location8 = new Vector2((Offset_X2 % 64) * 16 +512+64, 192);
-                            spriteBatch.Draw(b, location8, Color.White);
-                            if ((location8.X == location5.X) && (location8.Y == location5.Y))
+                            bLocation = new Vector2((Offset_X2 % 64) * 16 +512+64, 192);
+                            spriteBatch.Draw(b, bLocation, Color.White);
+                            if ((bLocation.X == princessLocation.X) && (bLocation.Y == princessLocation.Y))
                 
                             {
                                 health-=1;
                             } 
                             // Driven by its own Offset_X3, which rises by 2, and shifted 12*8 = 96 px
                             // ahead: this row runs 96..592, 16 px per frame to the right.
-                            location9 = new Vector2((Offset_X3 % 64 + 12) * 8, 320);
-                            spriteBatch.Draw(b3, location9, Color.White);
-                                            if ((location9.X == location5.X) && (location9.Y == location5.Y))
+                            b3Location = new Vector2((Offset_X3 % 64 + 12) * 8, 320);
+                            spriteBatch.Draw(b3, b3Location, Color.White);
+                                            if ((b3Location.X == princessLocation.X) && (b3Location.Y == princessLocation.Y))
             
                             {
                                 health-=1;
                             }
                             // Driven by its own Offset_X4, which drops by 1: 576 down to 72, 8 px
                             // per frame to the left.
-                            location10 = new Vector2((Offset_X4 % 64) * 8 +512+64, 512-64);
-                            spriteBatch.Draw(pig, location10, Color.White);
-                            if ((location10.X == location5.X) && (location10.Y == location5.Y))
+                            pigLocation = new Vector2((Offset_X4 % 64) * 8 +512+64, 512-64);
+                            spriteBatch.Draw(pig, pigLocation, Color.White);
+                            if ((pigLocation.X == princessLocation.X) && (pigLocation.Y == princessLocation.Y))
             
                             {
                                 health-=1;
                             }
                             // % 32 gives a shorter sweep, 0..248, so this obstacle covers only the
                             // left part of its row.
-                            location6 = new Vector2((Offset_X5 % 32) * 8, 576);
-                            spriteBatch.Draw(b2, location6, Color.White);
-                            if ((location6.X == location5.X) && (location6.Y == location5.Y))
+                            b2Location = new Vector2((Offset_X5 % 32) * 8, 576);
+                            spriteBatch.Draw(b2, b2Location, Color.White);
+                            if ((b2Location.X == princessLocation.X) && (b2Location.Y == princessLocation.Y))
                                                         {
                                 health-=1;
                            } 
                             // Offset_X6 drops by 1, so this moves 16 px per frame from 576 down to
                             // -432.
-                            location8 = new Vector2((Offset_X6 % 64) * 16 +512+64, 576+128);
-                            spriteBatch.Draw(b, location8, Color.White);
-                            if ((location8.X == location5.X) && (location8.Y == location5.Y))
+                            bLocation = new Vector2((Offset_X6 % 64) * 16 +512+64, 576+128);
+                            spriteBatch.Draw(b, bLocation, Color.White);
+                            if ((bLocation.X == princessLocation.X) && (bLocation.Y == princessLocation.Y))
                 
                             {
                                 health-=1;
                             } 
                             // The prince is drawn at (64,64). That is the top reachable row, since
                             // Up stops at Y 64.
-                            if ((location7.X == location5.X) && (location7.Y == location5.Y))
+                            if ((princeLocation.X == princessLocation.X) && (princeLocation.Y == princessLocation.Y))
                 
                             {
                                 won = 1;
@@ -277,24 +277,24 @@ namespace WindowsGame1
                             // Blocks cover hearts from the right: 128, then 64, then 0.
                             if (health == -1)
                             {
-                                    textlocation = new Vector2(128, 0);
-                                    spriteBatch.Draw(block, textlocation, Color.White);
+                                    blockLocation = new Vector2(128, 0);
+                                    spriteBatch.Draw(block, blockLocation, Color.White);
                                 }
                             if (health == -2)
                             {
-                                textlocation = new Vector2(128, 0);
-                                spriteBatch.Draw(block, textlocation, Color.White);
-                                textlocation = new Vector2(64, 0);
-                                spriteBatch.Draw(block, textlocation, Color.White);
+                                blockLocation = new Vector2(128, 0);
+                                spriteBatch.Draw(block, blockLocation, Color.White);
+                                blockLocation = new Vector2(64, 0);
+                                spriteBatch.Draw(block, blockLocation, Color.White);
                             }
                             if (health <= -3)
                             {
-                                textlocation = new Vector2(128, 0);
-                                spriteBatch.Draw(block, textlocation, Color.White);
-                                textlocation = new Vector2(64, 0);
-                                spriteBatch.Draw(block, textlocation, Color.White);
-                                textlocation = new Vector2(0, 0);
-                                spriteBatch.Draw(block, textlocation, Color.White);
+                                blockLocation = new Vector2(128, 0);
+                                spriteBatch.Draw(block, blockLocation, Color.White);
+                                blockLocation = new Vector2(64, 0);
+                                spriteBatch.Draw(block, blockLocation, Color.White);
+                                blockLocation = new Vector2(0, 0);
+                                spriteBatch.Draw(block, blockLocation, Color.White);
                                 spriteBatch.Draw(over, location, Color.White);
                             }
                             // Restores the start screen, the counters and the constructor's start
