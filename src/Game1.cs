@@ -34,12 +34,12 @@ namespace WindowsGame1
         /// Pixel position on a 64-pixel grid. The 576x832 window is 9 columns by 13 rows.
         /// </summary>
         int X, Y;//设置角色的初始位置设置X,Y
-        int Offset_X = 0, Offset_Y = 0;//障碍1初始状态
-        int Offset_X2 = 0, Offset_Y2 = 0;//障碍2初始状态
-        int Offset_X3 = 0, Offset_Y3 = 0;//障碍3初始状态
-        int Offset_X4 = 0, Offset_Y4 = 0;//障碍4初始状态
-        int Offset_X5 = 0, Offset_Y5 = 0;//障碍5初始状态
-        int Offset_X6 = 0, Offset_Y6 = 0;//障碍6初始状态
+        int Offset_X = 0;//障碍1初始状态
+        int Offset_X2 = 0;//障碍2初始状态
+        int Offset_X3 = 0;//障碍3初始状态
+        int Offset_X4 = 0;//障碍4初始状态
+        int Offset_X5 = 0;//障碍5初始状态
+        int Offset_X6 = 0;//障碍6初始状态
         int Offset_X7 = 0;//障碍7初始状态
         /// <summary>
         /// Screen state: 0 is the start image, 1 the help image, 2 play. Enter steps it forward and
@@ -159,22 +159,16 @@ namespace WindowsGame1
             oldState = newState;
             //障碍1状态转换
             Offset_X += 1;
-            Offset_Y = Offset_Y;
             //障碍2状态转换
             Offset_X2 += -2;
-            Offset_Y2 = Offset_Y2;
             //障碍3状态转换
             Offset_X3 += 2;
-            Offset_Y3 = Offset_Y3;
             //障碍4状态转换
             Offset_X4 += -1;
-            Offset_Y4 = Offset_Y4;
             //障碍5状态转换
             Offset_X5 += 1;
-            Offset_Y5 = Offset_Y5;
             //障碍6状态转换
             Offset_X6 += -1;
-            Offset_Y6 = Offset_Y6;
             //障碍7状态转换
             Offset_X7 += 64;
             base.Update(gameTime);
