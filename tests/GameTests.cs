@@ -177,7 +177,7 @@ namespace WindowsGame1.Tests
                 yield return UntilHit(game, 3);
                 Assert.Equal(Over, game.Cell(0, 0));
                 Assert.Equal(Over, game.At(300, 400));
-                // The arrows no longer move her, so she cannot walk on to the prince.
+                // After the third hit the arrows do not move her, so she cannot walk on to the prince.
                 yield return Press(Keys.Left, 3);
                 yield return Press(Keys.Up, 2);
                 Assert.Equal((256, 192), (game.Field("X"), game.Field("Y")));
